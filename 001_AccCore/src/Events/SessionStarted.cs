@@ -1,0 +1,5 @@
+using Acc.Core.Models;
+
+namespace Acc.Core.Events;
+
+public sealed record SessionStarted(Session Session);

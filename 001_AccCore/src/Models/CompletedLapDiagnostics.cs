@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+
+namespace Acc.Core.Models;
+
+public sealed record CompletedLapDiagnostics(
+    int LapNumber,
+    string SessionType,
+    string PlayerContext,
+    double LapTimeSeconds,
+    bool IsValidLapAtFinish,
+    bool WasIsValidLapEverFalse,
+    int PenaltyAtFinish,
+    bool WasPenaltyEverNonZero,
+    float PenaltyTimeAtFinish,
+    bool WasPenaltyTimeEverNonZero,
+    string FlagAtFinish,
+    bool WasFlagEverChanged,
+    int MaxNumberOfTyresOut,
+    int CountSamplesTyresOut1Plus,
+    int CountSamplesTyresOut2Plus,
+    int CountSamplesTyresOut3Plus,
+    int CountSamplesTyresOut4,
+    int TotalSamples,
+    float MaxCorridorDeviationMeters,
+    int CountSamplesOutsideCorridor,
+    bool ApplicationDecisionIsValid,
+    bool BroadcastingIsConnected,
+    bool BroadcastingCarIndexResolved,
+    int? BroadcastingCarIndexResolvedAtLapNumber,
+    int? BroadcastingLapsValueAtCheck,
+    bool? BroadcastingResolvedInvalid,
+    string? BroadcastingStartupError,
+    string? BroadcastingCarResolutionMethod,
+    IReadOnlyList<BroadcastingUpdateEvent> BroadcastingRecentUpdates,
+    IReadOnlyList<PipelineMarkerEvent> PipelineMarkers,
+    IReadOnlyList<TrackLimitsCandidateEvent> TrackLimitsCandidates,
+    IReadOnlyList<DiagnosticChangeEvent> ChangeEvents);

@@ -1,0 +1,54 @@
+using Acc.Core.Models;
+using Acc.Telemetry.Acquisition.Interop;
+
+namespace Acc.Telemetry.Acquisition;
+
+/// <summary>
+/// Maps raw Assetto Corsa EVO graphics/static state enums to system-agnostic
+/// core models.
+/// </summary>
+public static class AceStateMapper
+{
+    public static PlayerContext ToPlayerContext(SMEvoGraphics graphics, SMEvoStatic staticData)
+    {
+        var status = (AcEvoStatus)graphics.Status;
+        switch (status)
+        {
+            case AcEvoStatus.Off:
+                return PlayerContext.Menus;
+            case AcEvoStatus.Replay:
+                return PlayerContext.Replay;
+            case AcEvoStatus.Live:
+            case AcEvoStatus.Pause:
+                if (graphics.IsInPitBox || graphics.IsInPitLane)
+                    return PlayerContext.Pits;
+
+                return ((AcEvoSessionType)staticData.Session) switch
+                {
+                    AcEvoSessionType.Practice => PlayerContext.Practice,
+                    AcEvoSessionType.Qualify => PlayerContext.Qualify,
+                    AcEvoSessionType.Race => PlayerContext.Race,
+                    _ => PlayerContext.None,
+                };
+            default:
+                return PlayerContext.None;
+        }
+    }
+
+    public static TrackFlag ToTrackFlag(SMEvoGraphics graphics)
+    {
+        return (AcEvoFlagType)graphics.Flag switch
+        {
+            AcEvoFlagType.None => TrackFlag.None,
+            AcEvoFlagType.Blue => TrackFlag.Blue,
+            AcEvoFlagType.Yellow => TrackFlag.Yellow,
+            AcEvoFlagType.Black => TrackFlag.Black,
+            AcEvoFlagType.White => TrackFlag.White,
+            AcEvoFlagType.Checkered => TrackFlag.Checkered,
+            AcEvoFlagType.Penalty => TrackFlag.Penalty,
+            AcEvoFlagType.Green => TrackFlag.Green,
+            AcEvoFlagType.Orange => TrackFlag.Orange,
+            _ => TrackFlag.None,
+        };
+    }
+}

@@ -1,0 +1,58 @@
+using Acc.Core.Models;
+using Acc.Telemetry.Acquisition.Interop;
+
+namespace Acc.Telemetry.Acquisition;
+
+/// <summary>
+/// Maps the raw AMS2 shared memory values into the game-agnostic Acc.Core enums.
+/// Used by <see cref="AmsTelemetrySource"/> — everything AMS-specific is confined in here.
+/// Extracted to a static class so the mapping can be unit-tested in isolation without a running game.
+/// </summary>
+public static class AmsStateMapper
+{
+    public static PlayerContext ToPlayerContext(AmsSharedMemory data)
+    {
+        switch ((AmsGameState)data.GameState)
+        {
+            case AmsGameState.Exited:
+            case AmsGameState.FrontEnd:
+            case AmsGameState.FrontEndReplay:
+                return PlayerContext.FrontEnd;
+            case AmsGameState.InGameReplay:
+                return PlayerContext.Replay;
+            case AmsGameState.InGamePlaying:
+            case AmsGameState.InGamePaused:
+            case AmsGameState.InGameInMenuTimeTicking:
+            case AmsGameState.InGameRestarting:
+                if (data.PitMode == 2u || data.PitMode == 4u)
+                    return PlayerContext.Garage;
+
+                return (AmsSessionState)data.SessionState switch
+                {
+                    AmsSessionState.Practice or AmsSessionState.Test or AmsSessionState.TimeAttack =>
+                        PlayerContext.Practice,
+                    AmsSessionState.Qualify => PlayerContext.Qualification,
+                    AmsSessionState.Race or AmsSessionState.FormationLap => PlayerContext.Race,
+                    _ => PlayerContext.Unknown,
+                };
+            default:
+                return PlayerContext.Unknown;
+        }
+    }
+
+    public static TrackFlag ToTrackFlag(AmsSharedMemory data) =>
+        (AmsFlagColour)data.HighestFlagColour switch
+        {
+            AmsFlagColour.None => TrackFlag.None,
+            AmsFlagColour.Green => TrackFlag.Green,
+            AmsFlagColour.Blue => TrackFlag.Blue,
+            AmsFlagColour.WhiteSlowCar or AmsFlagColour.WhiteFinalLap => TrackFlag.White,
+            AmsFlagColour.Red => TrackFlag.Red,
+            AmsFlagColour.Yellow or AmsFlagColour.DoubleYellow => TrackFlag.Yellow,
+            AmsFlagColour.BlackAndWhite => TrackFlag.Black,
+            AmsFlagColour.BlackOrangeCircle => TrackFlag.MechanicalFailure,
+            AmsFlagColour.Black => TrackFlag.Black,
+            AmsFlagColour.Chequered => TrackFlag.Chequered,
+            _ => TrackFlag.None,
+        };
+}

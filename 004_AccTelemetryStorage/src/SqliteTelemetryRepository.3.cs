@@ -60,7 +60,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
             "ACE" => GameKind.Ace,
             "AMS2" => GameKind.Ams2,
             "ACR" => GameKind.Acr,
-            _ => GameKind.Unknown,
+            _ => GameKind.Acc,
         };
     }
 }

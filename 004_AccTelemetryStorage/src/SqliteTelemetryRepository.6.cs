@@ -10,7 +10,7 @@ namespace Acc.Telemetry.Storage
 {
     public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, IDisposable
     {
-        public async Task<Session> GetLastSessionAsync() {
+        public async Task<Session?> GetLastSessionAsync() {
             const string sql = "SELECT * FROM Sessions ORDER BY StartedAtUtc DESC LIMIT 1;";
             var row = await _connection.QuerySingleOrDefaultAsync(sql);
             if (row is null) return null;

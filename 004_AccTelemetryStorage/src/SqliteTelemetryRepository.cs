@@ -153,38 +153,17 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     public async Task<IReadOnlyList<TelemetrySample>> GetSamplesForLapAsync(Guid lapId) =>
         await _binaryStore.ReadAsync(lapId);
 
-    public async Task<Session?> GetLastSessionAsync()
-    {
-        var row = await _connection.QuerySingleOrDefaultAsync("SELECT * FROM Sessions ORDER BY StartedAtUtc DESC LIMIT 1;");
-        if (row is null)
-        {
-            return null;
-        }
-
-        return new Session(
-            Id: Guid.Parse((string)row.Id),
-            TrackName: (string)row.TrackName,
-            CarModel: (string)row.CarModel,
-            StartedAtUtc: DateTime.Parse((string)row.StartedAtUtc),
-            GameSource: ParseGameSource(row.GameSource));
-    }
-
     public async Task<IReadOnlyList<Session>> GetAllSessionsAsync()
     {
         var rows = await _connection.QueryAsync("SELECT * FROM Sessions ORDER BY StartedAtUtc DESC;");
-        return rows.Select(row => new Session(
-            Id: Guid.Parse((string)row.Id),
-            TrackName: (string)row.TrackName,
-            CarModel: (string)row.CarModel,
-            StartedAtUtc: DateTime.Parse((string)row.StartedAtUtc),
-            GameSource: ParseGameSource(row.GameSource))).ToList();
+        return rows.Select(row => (Session)MapSession(row)).ToList();
     }
 
     public async Task<IReadOnlyList<Lap>> GetValidLapsForTrackAndCarAsync(string trackName, string carModel, GameKind? gameSource = null)
     {
         // PhaseType <> Quali: Quali-Runden zaehlen nicht fuer KI/Reifenabbau/Benchmark.
         var sql = "SELECT * FROM Laps WHERE TrackName = @TrackName AND CarModel = @CarModel AND IsValid = 1 " +
-                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
+                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, CarModel = carModel, GameSource = GameSourceParam(gameSource) });
         return rows.Select(MapRowToLap).ToList();
     }
@@ -200,7 +179,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     {
         // PhaseType <> Quali: Quali-Runden zaehlen nicht fuer KI/Reifenabbau/Benchmark.
         var sql = "SELECT * FROM Laps WHERE TrackName = @TrackName AND IsValid = 1 " +
-                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
+                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, GameSource = GameSourceParam(gameSource) });
         return rows.Select(MapRowToLap).ToList();
     }
@@ -209,11 +188,11 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     {
         var sql = "SELECT SessionId, MIN(LapTimeMs) AS BestLapTimeMs, MIN(RecordedAtUtc) AS SessionRecordedAtUtc " +
                   "FROM Laps WHERE TrackName = @TrackName AND IsValid = 1 " +
-                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " GROUP BY SessionId ORDER BY SessionRecordedAtUtc ASC;";
+                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " GROUP BY SessionId ORDER BY SessionRecordedAtUtc ASC;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, GameSource = GameSourceParam(gameSource) });
         return rows.Select(row => new SessionBestLapPoint(
-            SessionRecordedAtUtc: DateTime.Parse((string)row.SessionRecordedAtUtc),
-            BestLapTime: TimeSpan.FromMilliseconds((long)row.BestLapTimeMs))).ToList();
+            RecordedAtUtc: DateTime.Parse((string)row.SessionRecordedAtUtc),
+            LapTime: TimeSpan.FromMilliseconds((long)row.BestLapTimeMs))).ToList();
     }
 
     private static string GameSourceFilterSql(GameKind? gameSource) => gameSource is null ? "" : " AND GameSource = @GameSource";

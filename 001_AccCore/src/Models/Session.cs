@@ -1,5 +1,3 @@
-using Acc.Core.Tracking;
-
 namespace Acc.Core.Models;
 
 public sealed class Session

@@ -1,6 +1,3 @@
-using Acc.Core.Common;
-using Acc.Core.Physics;
-
 namespace Acc.Core.Models;
 
 public sealed record LapMetadata(int LastLapTimeMs, string TrackName, string CarModel, CarSetup Setup, bool IsOnline);

@@ -13,24 +13,24 @@ public static class AccStateMapper
         switch (graphics.Status)
         {
             case AcStatus.Off:
-                return PlayerContext.Menus;
+                return PlayerContext.MainMenu;
             case AcStatus.Replay:
                 return PlayerContext.Replay;
             case AcStatus.Live:
             case AcStatus.Pause:
                 if (graphics.IsInPitLane != 0 || graphics.IsInPit != 0)
-                    return PlayerContext.Pits;
+                    return PlayerContext.InGarage;
                 return graphics.Session switch
                 {
-                    AcSessionType.Practice => PlayerContext.Practice,
-                    AcSessionType.Qualify => PlayerContext.Qualify,
-                    AcSessionType.Race => PlayerContext.Race,
+                    AcSessionType.Practice => PlayerContext.OnTrackPractice,
+                    AcSessionType.Qualify => PlayerContext.OnTrackQualifying,
+                    AcSessionType.Race => PlayerContext.OnTrackRace,
                     AcSessionType.Hotlap or AcSessionType.TimeAttack or
-                        AcSessionType.HotStint or AcSessionType.HotLapSuperPole => PlayerContext.Practice, // Hotlap modes -> practice context
-                    _ => PlayerContext.None,
+                        AcSessionType.HotStint or AcSessionType.HotLapSuperPole => PlayerContext.OnTrackPractice, // Hotlap modes -> practice context
+                    _ => PlayerContext.Unknown,
                 };
             default:
-                return PlayerContext.None;
+                return PlayerContext.Unknown;
         }
     }
 

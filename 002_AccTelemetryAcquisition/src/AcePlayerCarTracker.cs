@@ -86,6 +86,8 @@ public sealed class AcePlayerCarTracker
 
     public (float X, float Y, float Z)? LockedPosition => _lockedPosition;
 
+    public bool IsLockedOn => _lockedPosition is not null;
+
     public int ConsecutiveMisses => _consecutiveMisses;
 
     public (float X, float Y, float Z) Resolve(SMEvoGraphics graphics, float ownSpeedKmh)

@@ -15,23 +15,23 @@ public static class AceStateMapper
         switch (status)
         {
             case AcEvoStatus.Off:
-                return PlayerContext.Menus;
+                return PlayerContext.MainMenu;
             case AcEvoStatus.Replay:
                 return PlayerContext.Replay;
             case AcEvoStatus.Live:
             case AcEvoStatus.Pause:
                 if (graphics.IsInPitBox || graphics.IsInPitLane)
-                    return PlayerContext.Pits;
+                    return PlayerContext.InGarage;
 
                 return ((AcEvoSessionType)staticData.Session) switch
                 {
-                    AcEvoSessionType.Practice => PlayerContext.Practice,
-                    AcEvoSessionType.Qualify => PlayerContext.Qualify,
-                    AcEvoSessionType.Race => PlayerContext.Race,
-                    _ => PlayerContext.None,
+                    AcEvoSessionType.Practice => PlayerContext.OnTrackPractice,
+                    AcEvoSessionType.Qualify => PlayerContext.OnTrackQualifying,
+                    AcEvoSessionType.Race => PlayerContext.OnTrackRace,
+                    _ => PlayerContext.Unknown,
                 };
             default:
-                return PlayerContext.None;
+                return PlayerContext.Unknown;
         }
     }
 

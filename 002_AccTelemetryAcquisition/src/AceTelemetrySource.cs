@@ -94,12 +94,12 @@ namespace Acc.Telemetry.Acquisition
             catch (FileNotFoundException)
             {
                 // Shared memory not registered — the game is running but not in a session.
-                return PlayerContext.NotInSession;
+                return PlayerContext.Unknown;
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Failed to read graphics/static page for player context (ACE)");
-                return PlayerContext.NotInSession;
+                return PlayerContext.Unknown;
             }
         }
 
@@ -128,9 +128,9 @@ namespace Acc.Telemetry.Acquisition
                 var graphics = _reader.ReadGraphics();
                 var statics = _reader.ReadStatic();
                 var playerContext = AceStateMapper.ToPlayerContext(graphics, statics);
-                if (playerContext is not (PlayerContext.OnTrackActive
-                                       or PlayerContext.OnTrackBeforeCrossing
-                                       or PlayerContext.PausedInSession))
+                if (playerContext is not (PlayerContext.OnTrackPractice
+                                       or PlayerContext.OnTrackQualifying
+                                       or PlayerContext.OnTrackRace))
                 {
                     return null;
                 }
@@ -181,7 +181,7 @@ namespace Acc.Telemetry.Acquisition
                 }
 
                 return new LapMetadata(
-                    LapTimeMs: graphics.LastLaptimeMs,
+                    LastLapTimeMs: graphics.LastLaptimeMs,
                     TrackName: _lastKnownTrackName ?? "Unknown",
                     CarModel: _lastKnownCarModel ?? "Unknown",
                     Setup: new CarSetup
@@ -241,7 +241,7 @@ namespace Acc.Telemetry.Acquisition
 
         /// <inheritdoc />
         /// <remarks>Driver name fields are read from the graphics page.</remarks>
-        public (string FirstName, string LastName)? GetPlayerName()
+        public (string First, string Last)? GetPlayerName()
         {
             try
             {
@@ -332,8 +332,8 @@ namespace Acc.Telemetry.Acquisition
                 return "  (no bootstrap samples yet)";
             }
             return string.Join("\n", progress
-                .OrderBy(p => p.RmsSpeedError)
-                .Select(p => $"  track[{p.TrackIndex}]: samples={p.Samples}  rmsSpeedErrorKmh={p.RmsSpeedError:F1}"));
+                .OrderBy(p => p.AvgSpeedErrorKmh)
+                .Select(p => $"  track[{p.CandidateIndex}]: samples={p.SampleCount}  rmsSpeedErrorKmh={p.AvgSpeedErrorKmh:F1}"));
         }
 
         private static string DescribeCarIdentity(SMEvoGraphics g)

@@ -18,7 +18,7 @@ namespace Acc.Telemetry.Acquisition
         {
             if (graphics.IsInPit != 0 || graphics.IsInPitLane != 0)
             {
-                return PlayerContext.OnTrackInPitLane;
+                return PlayerContext.InGarage;
             }
 
             if (CurrentStageTimeSeconds(graphics) <= 0f)

@@ -106,12 +106,12 @@ namespace Acc.Telemetry.Acquisition
             catch (System.IO.FileNotFoundException ex)
             {
                 LogGraphicsUnavailableOnce(ex, "player context");
-                return PlayerContext.NotInSession;
+                return PlayerContext.Unknown;
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Failed to read graphics page for player context (ACR)");
-                return PlayerContext.NotInSession;
+                return PlayerContext.Unknown;
             }
         }
 
@@ -150,8 +150,7 @@ namespace Acc.Telemetry.Acquisition
                 var graphics = _reader.ReadGraphics();
                 var playerContext = AcrStateMapper.ToPlayerContext(graphics);
                 if (playerContext is not (PlayerContext.OnTrackActive
-                                       or PlayerContext.OnTrackBeforeCrossing
-                                       or PlayerContext.PausedInSession))
+                                       or PlayerContext.OnTrackBeforeCrossing))
                 {
                     return null;
                 }
@@ -211,7 +210,7 @@ namespace Acc.Telemetry.Acquisition
                     : graphics.ILastTime;
 
                 return new LapMetadata(
-                    LapTimeMs: completedLapTimeMs,
+                    LastLapTimeMs: completedLapTimeMs,
                     TrackName: _lastKnownTrackName ?? "Unknown",
                     CarModel: _lastKnownCarModel ?? "Unknown",
                     Setup: new CarSetup
@@ -289,7 +288,7 @@ namespace Acc.Telemetry.Acquisition
 
         /// <inheritdoc />
         /// <remarks>Player name fields are read from the static page.</remarks>
-        public (string FirstName, string LastName)? GetPlayerName()
+        public (string First, string Last)? GetPlayerName()
         {
             try
             {

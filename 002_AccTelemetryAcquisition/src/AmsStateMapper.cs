@@ -17,7 +17,7 @@ public static class AmsStateMapper
             case AmsGameState.Exited:
             case AmsGameState.FrontEnd:
             case AmsGameState.FrontEndReplay:
-                return PlayerContext.FrontEnd;
+                return PlayerContext.MainMenu;
             case AmsGameState.InGameReplay:
                 return PlayerContext.Replay;
             case AmsGameState.InGamePlaying:
@@ -25,14 +25,14 @@ public static class AmsStateMapper
             case AmsGameState.InGameInMenuTimeTicking:
             case AmsGameState.InGameRestarting:
                 if (data.PitMode == 2u || data.PitMode == 4u)
-                    return PlayerContext.Garage;
+                    return PlayerContext.InGarage;
 
                 return (AmsSessionState)data.SessionState switch
                 {
                     AmsSessionState.Practice or AmsSessionState.Test or AmsSessionState.TimeAttack =>
-                        PlayerContext.Practice,
-                    AmsSessionState.Qualify => PlayerContext.Qualification,
-                    AmsSessionState.Race or AmsSessionState.FormationLap => PlayerContext.Race,
+                        PlayerContext.OnTrackPractice,
+                    AmsSessionState.Qualify => PlayerContext.OnTrackQualifying,
+                    AmsSessionState.Race or AmsSessionState.FormationLap => PlayerContext.OnTrackRace,
                     _ => PlayerContext.Unknown,
                 };
             default:
@@ -50,9 +50,9 @@ public static class AmsStateMapper
             AmsFlagColour.Red => TrackFlag.Red,
             AmsFlagColour.Yellow or AmsFlagColour.DoubleYellow => TrackFlag.Yellow,
             AmsFlagColour.BlackAndWhite => TrackFlag.Black,
-            AmsFlagColour.BlackOrangeCircle => TrackFlag.MechanicalFailure,
+            AmsFlagColour.BlackOrangeCircle => TrackFlag.Orange,
             AmsFlagColour.Black => TrackFlag.Black,
-            AmsFlagColour.Chequered => TrackFlag.Chequered,
+            AmsFlagColour.Chequered => TrackFlag.Checkered,
             _ => TrackFlag.None,
         };
 }

@@ -8,7 +8,7 @@ namespace Acc.Telemetry.Acquisition;
 /// <summary>
 /// AMS2 (Automobilista 2) telemetry source reading the game's shared memory.
 /// </summary>
-public sealed class AmsTelemetrySource : ITelemetrySource
+public sealed class AmsTelemetrySource : ITelemetrySource, IDisposable
 {
     private static readonly string[] AmsProcessNames = { "AMS2", "AMS2AVX" };
 
@@ -42,7 +42,7 @@ public sealed class AmsTelemetrySource : ITelemetrySource
         if (!isRunning)
         {
             _lastSequenceNumber = null;
-            return ProcessState.Gone;
+            return ProcessState.NotRunning;
         }
 
         try
@@ -50,20 +50,20 @@ public sealed class AmsTelemetrySource : ITelemetrySource
             AmsSharedMemory? data = _reader.ReadSnapshot();
 
             if (data is null)
-                return _lastSequenceNumber is null ? ProcessState.Gone : ProcessState.Running; // dropped — transient, not a crash
+                return _lastSequenceNumber is null ? ProcessState.NotRunning : ProcessState.Running; // dropped — transient, not a crash
 
             // Detect "the file stopped updating" by comparing against the last sequence number read:
             // it keeps increasing while the game writes and holds still once it stops.
             bool advancing = _lastSequenceNumber is not null && data.Value.SequenceNumber != _lastSequenceNumber.Value;
 
             _lastSequenceNumber = data.Value.SequenceNumber;
-            return advancing ? ProcessState.Running : ProcessState.Gone;
+            return advancing ? ProcessState.Running : ProcessState.NotRunning;
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to read shared memory for SequenceNumber-based running check (AMS2)");
             _lastSequenceNumber = null;
-            return ProcessState.Gone;
+            return ProcessState.NotRunning;
         }
     }
 
@@ -150,9 +150,9 @@ public sealed class AmsTelemetrySource : ITelemetrySource
             // Only trust the lap count once the player is actually driving a session.
             AmsSharedMemory snapshot = data.Value;
             PlayerContext context = AmsStateMapper.ToPlayerContext(snapshot);
-            bool inSession = context == PlayerContext.Practice
-                             || context == PlayerContext.Qualification
-                             || context == PlayerContext.Race;
+            bool inSession = context == PlayerContext.OnTrackPractice
+                             || context == PlayerContext.OnTrackQualifying
+                             || context == PlayerContext.OnTrackRace;
 
             if (!inSession || snapshot.ViewedParticipantIndex < 0
                            || snapshot.ViewedParticipantIndex >= snapshot.NumParticipants
@@ -192,11 +192,11 @@ public sealed class AmsTelemetrySource : ITelemetrySource
             };
 
             return new LapMetadata(
-                LaptimeMs: (int)(data.LastLapTime * 1000f), // seconds -> ms
+                LastLapTimeMs: (int)(data.LastLapTime * 1000f), // seconds -> ms
                 TrackName: string.IsNullOrWhiteSpace(data.TrackLocation) ? "Unknown" : data.TrackLocation,
                 CarModel: string.IsNullOrWhiteSpace(data.CarName) ? "Unknown" : data.CarName,
                 Setup: setup,
-                IsInvalid: false);
+                IsOnline: false);
         }
         catch (Exception ex)
         {
@@ -229,11 +229,11 @@ public sealed class AmsTelemetrySource : ITelemetrySource
 
             AmsSharedMemory snapshot = data.Value;
             return new FuelInfo(
-                FuelCapacity: snapshot.FuelCapacity,
-                SessionDurationMinutes: snapshot.EventTimeRemaining / 1000f,
-                SessionLaps: (int)snapshot.LapsInEvent,
-                ConsumptionPerLap: 1.0f,
-                RemainingLaps: 0);
+                MaxLiters: snapshot.FuelCapacity,
+                SessionTimeLeftSeconds: snapshot.EventTimeRemaining / 1000f,
+                NumberOfLaps: (int)snapshot.LapsInEvent,
+                AidFuelRate: 1.0f,
+                AccEstimatedLapsRemaining: 0);
         }
         catch (Exception ex)
         {
@@ -242,7 +242,7 @@ public sealed class AmsTelemetrySource : ITelemetrySource
         }
     }
 
-    public (string FirstName, string LastName)? GetPlayerName()
+    public (string First, string Last)? GetPlayerName()
     {
         try
         {

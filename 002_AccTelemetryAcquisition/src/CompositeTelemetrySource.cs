@@ -11,6 +11,14 @@ namespace Acc.Telemetry.Acquisition
     //
     // The active source is reassessed at most once per [ResolveCacheWindow], so the switch happens shortly after the
     // active game goes away without rescanning every source on every call.
+    /// <summary>
+    /// Single <see cref="ITelemetrySource"/> facade over all four supported games (ACC, ACE, ACR, AMS2) so the
+    /// rest of the app (<c>ExtractingTelemetryApproach</c>, the dashboard hosts) stays game-agnostic — it holds
+    /// one source regardless of which game the user is currently driving, instead of being constructor-injected
+    /// per-game. Per-call routing follows the currently <em>active</em> source (whichever any telemetry-touching
+    /// method last resolved to); only <see cref="IsGameProcessAlive"/> polls all of them, since "is any game
+    /// running right now" is the one question with no prior answer to route on.
+    /// </summary>
     public sealed class CompositeTelemetrySource : ITelemetrySource, System.IDisposable
     {
         private readonly IReadOnlyList<ITelemetrySource> _sources;
@@ -187,7 +195,7 @@ namespace Acc.Telemetry.Acquisition
 
         public string GetRawDiagnostics() => Running()?.GetRawDiagnostics();
 
-        public (string FirstName, string LastName)? GetPlayerName() => Running()?.GetPlayerName();
+        public (string First, string Last)? GetPlayerName() => Running()?.GetPlayerName();
 
         // Disposes every source, not just the active one.
         public void Dispose()

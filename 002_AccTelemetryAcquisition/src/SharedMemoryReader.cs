@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Acc.Telemetry.Acquisition;
 
-public sealed class SharedMemoryReader : ITelemetrySource
+public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
 {
     private static readonly string[] AccProcessNames = ["AC2-Win64-Shipping"];
 
@@ -33,7 +33,7 @@ public sealed class SharedMemoryReader : ITelemetrySource
         _reader = reader;
     }
 
-    public GameKind Game => GameKind.AssettoCorsaCompetizione;
+    public GameKind Game => GameKind.Acc;
 
     public ProcessState GetProcessState()
     {
@@ -69,7 +69,7 @@ public sealed class SharedMemoryReader : ITelemetrySource
             var gfx = _reader.ReadGraphics();
             var isLive = _lastPacketId is not null && gfx.PacketId != _lastPacketId.Value;
             _lastPacketId = gfx.PacketId;
-            return isLive ? ProcessState.InRace : ProcessState.NotRunning;
+            return isLive ? ProcessState.Running : ProcessState.NotRunning;
         }
         catch (Exception ex)
         {
@@ -94,12 +94,12 @@ public sealed class SharedMemoryReader : ITelemetrySource
         catch (System.IO.FileNotFoundException)
         {
             // ACC not running or shared memory not available — return Idle silently.
-            return PlayerContext.Idle;
+            return PlayerContext.Unknown;
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to read graphics page for player context");
-            return PlayerContext.Idle;
+            return PlayerContext.Unknown;
         }
     }
 
@@ -124,7 +124,7 @@ public sealed class SharedMemoryReader : ITelemetrySource
         {
             var gfx = _reader.ReadGraphics();
             var playerCtx = AccStateMapper.ToPlayerContext(gfx);
-            if (playerCtx is not (PlayerContext.InRace or PlayerContext.SessionComplete or PlayerContext.SessionResults))
+            if (playerCtx is not (PlayerContext.OnTrackPractice or PlayerContext.OnTrackQualifying or PlayerContext.OnTrackRace))
                 return null;
             return gfx.CompletedLaps + 1;
         }
@@ -146,7 +146,7 @@ public sealed class SharedMemoryReader : ITelemetrySource
     /// refreshing the cached online flag and track name on the way.
     /// Returns null if the read fails or if both fields are empty.
     /// </summary>
-    public (string PlayerName, string PlayerSurname)? GetPlayerName()
+    public (string First, string Last)? GetPlayerName()
     {
         try
         {
@@ -269,11 +269,11 @@ public sealed class SharedMemoryReader : ITelemetrySource
             }
 
             return new FuelInfo(
-                MaxFuel: _lastKnownMaxFuel ?? 0f,
-                RaceTimeLeftSeconds: gfx.SessionTimeLeft / 1000f,
-                RaceLaps: gfx.NumberOfLaps,
+                MaxLiters: _lastKnownMaxFuel ?? 0f,
+                SessionTimeLeftSeconds: gfx.SessionTimeLeft / 1000f,
+                NumberOfLaps: gfx.NumberOfLaps,
                 AidFuelRate: _lastKnownAidFuelRate ?? 1f,
-                FuelEstimatedLaps: gfx.FuelEstimatedLaps);
+                AccEstimatedLapsRemaining: gfx.FuelEstimatedLaps);
         }
         catch (Exception ex)
         {

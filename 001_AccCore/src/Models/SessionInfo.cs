@@ -25,6 +25,8 @@ namespace Acc.Core.Models
         OnTrackPractice,
         OnTrackQualifying,
         OnTrackRace,
-        Replay
+        Replay,
+        OnTrackBeforeCrossing,
+        OnTrackActive
     }
 }

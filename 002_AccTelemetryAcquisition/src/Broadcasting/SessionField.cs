@@ -1,5 +1,3 @@
-using Acc.Core.Broadcasting;
-
 namespace Acc.Telemetry.Acquisition.Broadcasting;
 
 // Classe e sucessão traduzidas para o feed por rajada (RealtimeCarUpdate

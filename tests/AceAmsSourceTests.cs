@@ -100,7 +100,7 @@ public sealed class AceAmsSourceTests : IDisposable
             graphics.Npos = i / 400f;
             Write(physics, graphics, statics);
             samples.Add(source.ReadCurrentSample());
-            Thread.Sleep(30);
+            Thread.Sleep(50);
         }
 
         Assert.Equal((0f, 0f), (samples[0].WorldX, samples[0].WorldZ)); // not locked on yet

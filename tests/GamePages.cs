@@ -67,5 +67,6 @@ public sealed class GamePages : IDisposable
     {
         foreach (var game in _games.Where(g => !g.HasExited)) Stop(game);
         Environment.SetEnvironmentVariable("GAME_SHARED_MEMORY_DIR", null);
+        Directory.Delete(Dir, recursive: true);
     }
 }

@@ -21,6 +21,7 @@ public sealed class StorageTests : IDisposable
     {
         _repo.Dispose();
         SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
     }
 
     private async Task<Guid> Session(string track, string car = "ferrari", GameKind game = GameKind.Acc, DateTime? at = null) =>

@@ -3,24 +3,8 @@ using Acc.Telemetry.Acquisition.Interop;
 namespace Acc.Telemetry.Acquisition;
 
 /// <summary>
-/// Reads ACC's physics, graphics and static pages (AC Rally publishes the same ones).
+/// Reads ACC's pages Local\acpmf_physics, Local\acpmf_graphics and Local\acpmf_static (AC Rally
+/// publishes the same ones).
 /// </summary>
-internal sealed class AccMemoryMappedReader : IDisposable
-{
-    private readonly SharedMemoryPage _physics = new(@"Local\acpmf_physics");
-    private readonly SharedMemoryPage _graphics = new(@"Local\acpmf_graphics");
-    private readonly SharedMemoryPage _static = new(@"Local\acpmf_static");
-
-    public SPageFilePhysics ReadPhysics() => _physics.Read<SPageFilePhysics>();
-
-    public SPageFileGraphics ReadGraphics() => _graphics.Read<SPageFileGraphics>();
-
-    public SPageFileStatic ReadStatic() => _static.Read<SPageFileStatic>();
-
-    public void Dispose()
-    {
-        _physics.Dispose();
-        _graphics.Dispose();
-        _static.Dispose();
-    }
-}
+internal sealed class AccMemoryMappedReader()
+    : SharedMemoryPages<SPageFilePhysics, SPageFileGraphics, SPageFileStatic>(@"Local\acpmf_");

@@ -3,24 +3,7 @@ using Acc.Telemetry.Acquisition.Interop;
 namespace Acc.Telemetry.Acquisition;
 
 /// <summary>
-/// Reads AC EVO's physics, graphics and static pages.
+/// Reads AC EVO's pages Local\acevo_pmf_physics, Local\acevo_pmf_graphics and Local\acevo_pmf_static.
 /// </summary>
-internal sealed class AceMemoryMappedReader : IDisposable
-{
-    private readonly SharedMemoryPage _physics = new(@"Local\acevo_pmf_physics");
-    private readonly SharedMemoryPage _graphics = new(@"Local\acevo_pmf_graphics");
-    private readonly SharedMemoryPage _static = new(@"Local\acevo_pmf_static");
-
-    public SMEvoPhysics ReadPhysics() => _physics.Read<SMEvoPhysics>();
-
-    public SMEvoGraphics ReadGraphics() => _graphics.Read<SMEvoGraphics>();
-
-    public SMEvoStatic ReadStatic() => _static.Read<SMEvoStatic>();
-
-    public void Dispose()
-    {
-        _physics.Dispose();
-        _graphics.Dispose();
-        _static.Dispose();
-    }
-}
+internal sealed class AceMemoryMappedReader()
+    : SharedMemoryPages<SMEvoPhysics, SMEvoGraphics, SMEvoStatic>(@"Local\acevo_pmf_");

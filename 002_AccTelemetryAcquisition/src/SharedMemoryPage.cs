@@ -56,3 +56,27 @@ internal sealed class SharedMemoryPage : IDisposable
         _map = null;
     }
 }
+
+/// <summary>
+/// A game's physics, graphics and static pages, named by a common prefix.
+/// </summary>
+internal abstract class SharedMemoryPages<TPhysics, TGraphics, TStatic>(string prefix) : IDisposable
+    where TPhysics : struct where TGraphics : struct where TStatic : struct
+{
+    private readonly SharedMemoryPage _physics = new(prefix + "physics");
+    private readonly SharedMemoryPage _graphics = new(prefix + "graphics");
+    private readonly SharedMemoryPage _static = new(prefix + "static");
+
+    public TPhysics ReadPhysics() => _physics.Read<TPhysics>();
+
+    public TGraphics ReadGraphics() => _graphics.Read<TGraphics>();
+
+    public TStatic ReadStatic() => _static.Read<TStatic>();
+
+    public void Dispose()
+    {
+        _physics.Dispose();
+        _graphics.Dispose();
+        _static.Dispose();
+    }
+}

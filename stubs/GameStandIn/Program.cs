@@ -31,7 +31,7 @@ if (Process.GetCurrentProcess().ProcessName != processName)
 {
     var launcher = Path.Combine(AppContext.BaseDirectory, "GameStandIn" + (OperatingSystem.IsWindows() ? ".exe" : ""));
     var renamed = Path.Combine(AppContext.BaseDirectory, processName + (OperatingSystem.IsWindows() ? ".exe" : ""));
-    File.Copy(launcher, renamed, overwrite: true);
+    if (!File.Exists(renamed)) File.Copy(launcher, renamed);
     using var child = Process.Start(renamed, args);
     AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (!child.HasExited) child.Kill(); };
     child.WaitForExit();

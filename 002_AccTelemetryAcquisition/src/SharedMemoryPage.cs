@@ -18,7 +18,7 @@ internal sealed class SharedMemoryPage : IDisposable
 
     public SharedMemoryPage(string mapName) => _mapName = mapName;
 
-    public static string FilePath(string mapName) =>
+    private static string FilePath(string mapName) =>
         Path.Combine(Environment.GetEnvironmentVariable("GAME_SHARED_MEMORY_DIR") ?? "/dev/shm",
                      mapName.Replace(@"Local\", ""));
 

@@ -165,7 +165,7 @@ public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
         }
     }
 
-    private static float GetDiagCoordinate(SPageFileGraphics graphics, int component)
+    internal static float GetDiagCoordinate(SPageFileGraphics graphics, int component)
     {
         var playerCarId = graphics.PlayerCarId;
         if (graphics.CarCoordinatesRaw is null || graphics.CarIdsBySlot is null) return 0f;

@@ -11,17 +11,14 @@ public static class TelemetrySampleMapper
 {
     public static TelemetrySample ToSample(SPageFilePhysics physics, SPageFileGraphics graphics)
     {
-        // The player's world position is the coordinate slot that holds PlayerCarId.
-        var slot = graphics.CarIdsBySlot is null ? -1 : Array.IndexOf(graphics.CarIdsBySlot, graphics.PlayerCarId);
-        float World(int component) => slot < 0 ? 0f : SafeGet(graphics.CarCoordinatesRaw, slot * 3 + component);
-
         return new TelemetrySample
         {
             TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             NormalizedCarPosition = graphics.NormalizedCarPosition,
-            WorldX = World(0),
-            WorldY = World(1),
-            WorldZ = World(2),
+            // The player's world position is the coordinate slot that holds PlayerCarId.
+            WorldX = SharedMemoryReader.GetDiagCoordinate(graphics, 0),
+            WorldY = SharedMemoryReader.GetDiagCoordinate(graphics, 1),
+            WorldZ = SharedMemoryReader.GetDiagCoordinate(graphics, 2),
             SpeedKmh = physics.SpeedKmh,
             Gear = physics.Gear,
             Rpm = physics.Rpm,

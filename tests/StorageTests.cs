@@ -84,9 +84,9 @@ public sealed class StorageTests : IDisposable
         await SaveLap(id, "monza", 96_000, game: GameKind.Ams2);
 
         Assert.Equal(3, (await _repo.GetValidLapsForTrackAndCarAsync("monza", "ferrari")).Count);
-        Assert.Equal(2, (await _repo.GetValidLapsForTrackAndCarAsync("monza", "ferrari", GameKind.Acc)).Count);
+        Assert.Equal(new[] { 98_000d, 100_000d }, (await _repo.GetValidLapsForTrackAndCarAsync("monza", "ferrari", GameKind.Acc)).Select(l => l.LapTime.TotalMilliseconds).Order());
         Assert.Equal(4, (await _repo.GetAllLapsForTrackAndCarAsync("monza", "ferrari", GameKind.Acc)).Count);
-        Assert.Equal(4, (await _repo.GetValidLapsForTrackAsync("monza")).Count);
+        Assert.Equal(new[] { 96_000d, 97_000d, 98_000d, 100_000d }, (await _repo.GetValidLapsForTrackAsync("monza")).Select(l => l.LapTime.TotalMilliseconds).Order());
         Assert.Equal(96_000, Assert.Single(await _repo.GetValidLapsForTrackAsync("monza", GameKind.Ams2)).LapTime.TotalMilliseconds);
 
         await _repo.UpdateLapValidityAsync(invalid.Id, true);
@@ -140,7 +140,7 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
-    public async Task BestLapPerSessionUsesValidNonQualifyingLaps()
+    public async Task BestLapPerSessionUsesValidLapsLeavingOutRaceLaps()
     {
         var first = await Session("monza");
         await SaveLap(first, "monza", 105_000, at: T0);
@@ -152,7 +152,7 @@ public sealed class StorageTests : IDisposable
 
         var points = await _repo.GetBestLapTimePerSessionForTrackAsync("monza");
 
-        Assert.Equal(new[] { 101_000d, 99_000d }, points.Select(p => p.LapTime.TotalMilliseconds));
+        Assert.Equal(new[] { 101_000d, 80_000d }, points.Select(p => p.LapTime.TotalMilliseconds));
         Assert.Equal(T0, points[0].RecordedAtUtc.ToUniversalTime());
         Assert.Empty(await _repo.GetBestLapTimePerSessionForTrackAsync("monza", GameKind.Ams2));
     }

@@ -163,7 +163,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     {
         // PhaseType <> Quali: Quali-Runden zaehlen nicht fuer KI/Reifenabbau/Benchmark.
         var sql = "SELECT * FROM Laps WHERE TrackName = @TrackName AND CarModel = @CarModel AND IsValid = 1 " +
-                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
+                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, CarModel = carModel, GameSource = GameSourceParam(gameSource) });
         return rows.Select(MapRowToLap).ToList();
     }
@@ -179,7 +179,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     {
         // PhaseType <> Quali: Quali-Runden zaehlen nicht fuer KI/Reifenabbau/Benchmark.
         var sql = "SELECT * FROM Laps WHERE TrackName = @TrackName AND IsValid = 1 " +
-                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
+                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " ORDER BY RecordedAtUtc;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, GameSource = GameSourceParam(gameSource) });
         return rows.Select(MapRowToLap).ToList();
     }
@@ -188,7 +188,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
     {
         var sql = "SELECT SessionId, MIN(LapTimeMs) AS BestLapTimeMs, MIN(RecordedAtUtc) AS SessionRecordedAtUtc " +
                   "FROM Laps WHERE TrackName = @TrackName AND IsValid = 1 " +
-                  "AND PhaseType <> 1" + GameSourceFilterSql(gameSource) + " GROUP BY SessionId ORDER BY SessionRecordedAtUtc ASC;";
+                  "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " GROUP BY SessionId ORDER BY SessionRecordedAtUtc ASC;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, GameSource = GameSourceParam(gameSource) });
         return rows.Select(row => new SessionBestLapPoint(
             RecordedAtUtc: DateTime.Parse((string)row.SessionRecordedAtUtc),

@@ -24,11 +24,11 @@ public class DisplayModeTests
         Assert.True(ok);
         var lines = File.ReadAllLines(ini);
         Assert.Equal(new[] { "[Other]", "A=1", Section }, lines[..3]);
-        Assert.Equal("FullscreenMode=2", lines[Array.IndexOf(lines, Section) + 6]);
+        Assert.Equal("FullscreenMode=1", lines[Array.IndexOf(lines, Section) + 6]);
         Assert.Contains("ResolutionSizeX=2560", lines);
         Assert.DoesNotContain("ResolutionSizeX=800", lines);
         Assert.Contains("LastUserConfirmedResolutionSizeY=1440", lines);
-        Assert.Contains("PreferredFullscreenMode=2", lines);
+        Assert.Contains("PreferredFullscreenMode=1", lines);
         Assert.Equal("B=2", lines[^1]);
         var backup = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(ini)!, "*.bak-*"));
         Assert.Contains("FullscreenMode=0", File.ReadAllLines(backup));
@@ -44,7 +44,7 @@ public class DisplayModeTests
         var lines = File.ReadAllLines(ini);
         Assert.Equal(Section, lines[2]);
         Assert.Equal(10, lines.Length);
-        Assert.Contains("LastConfirmedFullscreenMode=2", lines);
+        Assert.Contains("LastConfirmedFullscreenMode=1", lines);
     }
 
     [Fact]

@@ -23,9 +23,9 @@ public class ProcessingTests
     }
 
     [Fact]
-    public void TheoreticalBestTakesTheFastestLapAtEachGridPoint()
+    public void TheoreticalBestJoinsTheFastestSegmentOfEachLap()
     {
-        // Lap A is quicker to the half-way point, lap B over the whole lap.
+        // Lap A is quicker to the half-way point, lap B after it: the best joins the two halves.
         var a = new[] { At(0f, 0, speed: 1), At(0.5f, 10_000, speed: 1), At(1f, 40_000, speed: 1) };
         var b = new[] { At(0f, 0, speed: 2), At(0.5f, 20_000, speed: 2), At(1f, 30_000, speed: 2) };
 
@@ -34,6 +34,7 @@ public class ProcessingTests
         Assert.Equal(TheoreticalBestBuilder.GridPoints, best.Count);
         Assert.Equal(1f, best[TheoreticalBestBuilder.GridPoints / 4].SpeedKmh);
         Assert.Equal(2f, best[^1].SpeedKmh);
+        Assert.InRange(best[^1].TimestampMs, 20_000, 20_100); // one grid step straddles the half-way point
         Assert.Null(TheoreticalBestBuilder.Build(new[] { new[] { At(0f, 0) } }));
     }
 

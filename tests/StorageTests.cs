@@ -57,6 +57,7 @@ public sealed class StorageTests : IDisposable
         var stored = Assert.Single(await _repo.GetLapsForSessionAsync(id));
         Assert.Equal((lap.Id, 101_000d, true, "monza", GameKind.Acc), (stored.Id, stored.LapTime.TotalMilliseconds, stored.IsValid, stored.TrackName, stored.GameSource));
         Assert.Equal((3, 26.5f, 7), (stored.Setup.Abs, stored.Setup.TyrePressureFL, stored.Setup.MguKRecovery));
+        Assert.Equal((T0, DateTimeKind.Utc), (stored.RecordedAtUtc, stored.RecordedAtUtc.Kind));
         var back = Assert.Single(await _repo.GetSamplesForLapAsync(lap.Id));
         foreach (var property in typeof(TelemetrySample).GetProperties())
             Assert.Equal(property.GetValue(sample), property.GetValue(back));
@@ -65,7 +66,7 @@ public sealed class StorageTests : IDisposable
         await _repo.EndSessionAsync(id, T0.AddHours(1));
         var last = (await _repo.GetLastSessionAsync())!;
         Assert.Equal((id, "spa", "bmw", SessionPhase.Ended, GameKind.Acc), (last.Id, last.TrackName, last.CarModel, last.Phase, last.GameSource));
-        Assert.Equal(T0.AddHours(1), last.EndedAtUtc!.Value.ToUniversalTime());
+        Assert.Equal((T0, T0.AddHours(1), DateTimeKind.Utc), (last.StartedAtUtc, last.EndedAtUtc!.Value, last.EndedAtUtc.Value.Kind));
         Assert.Equal(id, Assert.Single(await _repo.GetAllSessionsAsync()).Id);
     }
 

@@ -133,6 +133,7 @@ public sealed class AmsTelemetrySource : ITelemetrySource, IDisposable
         if (raw == 0f && _lastKnownGoodLapDistance is > 10f)
         {
             data.ParticipantInfo[data.ViewedParticipantIndex].CurrentLapDistance = _lastKnownGoodLapDistance.Value;
+            _lastKnownGoodLapDistance = raw; // patched once: a zero that stays is a real reset
             return;
         }
 
@@ -230,7 +231,7 @@ public sealed class AmsTelemetrySource : ITelemetrySource, IDisposable
             AmsSharedMemory snapshot = data.Value;
             return new FuelInfo(
                 MaxLiters: snapshot.FuelCapacity,
-                SessionTimeLeftSeconds: snapshot.EventTimeRemaining / 1000f,
+                SessionTimeLeftSeconds: snapshot.EventTimeRemaining / 1000f, // ms -> seconds
                 NumberOfLaps: (int)snapshot.LapsInEvent,
                 AidFuelRate: 1.0f,
                 AccEstimatedLapsRemaining: 0);

@@ -96,7 +96,7 @@ public static class LapResampler
         };
     }
 
-    private static TelemetrySample WithElapsedTimestamp(TelemetrySample s, long startTimestamp) =>
+    internal static TelemetrySample WithElapsedTimestamp(TelemetrySample s, long startTimestamp) =>
         new()
         {
             TimestampMs                  = s.TimestampMs - startTimestamp,

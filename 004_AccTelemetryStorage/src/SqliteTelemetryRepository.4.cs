@@ -1,3 +1,4 @@
+using System.Globalization;
 using Acc.Core.Interfaces;
 using Acc.Core.Models;
 using Dapper;
@@ -20,7 +21,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
             ReferenceLabel = (string)row.ReferenceLabel,
             TrackName      = (string)row.TrackName,
             CarModel       = (string)row.CarModel,
-            RecordedAtUtc  = DateTime.Parse((string)row.RecordedAtUtc),
+            RecordedAtUtc  = DateTime.Parse((string)row.RecordedAtUtc, null, DateTimeStyles.RoundtripKind),
             PhaseType      = (SessionPhaseType)(int)(long)row.PhaseType,
             PhaseNumber    = (int)(long)row.PhaseNumber,
             IsOnline       = (long)row.IsOnline != 0,

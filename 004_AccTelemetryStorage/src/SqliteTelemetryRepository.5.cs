@@ -1,3 +1,4 @@
+using System.Globalization;
 using Acc.Core.Interfaces;
 using Acc.Core.Models;
 using Dapper;
@@ -19,8 +20,8 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
             Id = Guid.Parse((string)row.Id),
             TrackName = (string)row.TrackName,
             CarModel = (string)row.CarModel,
-            StartedAtUtc = DateTime.Parse((string)row.StartedAtUtc),
-            EndedAtUtc = row.EndedAtUtc != null ? DateTime.Parse((string)row.EndedAtUtc) : null,
+            StartedAtUtc = DateTime.Parse((string)row.StartedAtUtc, null, DateTimeStyles.RoundtripKind),
+            EndedAtUtc = row.EndedAtUtc != null ? DateTime.Parse((string)row.EndedAtUtc, null, DateTimeStyles.RoundtripKind) : null,
             Phase = (SessionPhase)(int)(long)row.Phase,
             GameSource = ParseGameSource(row.GameSource)
         };

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Acc.Core.Interfaces;
@@ -19,8 +20,8 @@ namespace Acc.Telemetry.Storage
                 Id = Guid.Parse((string)row.Id),
                 TrackName = (string)row.TrackName,
                 CarModel = (string)row.CarModel,
-                StartedAtUtc = DateTime.Parse((string)row.StartedAtUtc),
-                EndedAtUtc = row.EndedAtUtc is null ? (DateTime?)null : DateTime.Parse((string)row.EndedAtUtc),
+                StartedAtUtc = DateTime.Parse((string)row.StartedAtUtc, null, DateTimeStyles.RoundtripKind),
+                EndedAtUtc = row.EndedAtUtc is null ? (DateTime?)null : DateTime.Parse((string)row.EndedAtUtc, null, DateTimeStyles.RoundtripKind),
                 Phase = (SessionPhase)(long)row.Phase,
                 GameSource = ParseGameSource(row.GameSource)
             };

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using Acc.Core.Interfaces;
 using Acc.Core.Models;
 using Dapper;
@@ -191,7 +192,7 @@ public sealed partial class SqliteTelemetryRepository : ITelemetryRepository, ID
                   "AND PhaseType <> 2" + GameSourceFilterSql(gameSource) + " GROUP BY SessionId ORDER BY SessionRecordedAtUtc ASC;";
         var rows = await _connection.QueryAsync(sql, new { TrackName = trackName, GameSource = GameSourceParam(gameSource) });
         return rows.Select(row => new SessionBestLapPoint(
-            RecordedAtUtc: DateTime.Parse((string)row.SessionRecordedAtUtc),
+            RecordedAtUtc: DateTime.Parse((string)row.SessionRecordedAtUtc, null, DateTimeStyles.RoundtripKind),
             LapTime: TimeSpan.FromMilliseconds((long)row.BestLapTimeMs))).ToList();
     }
 

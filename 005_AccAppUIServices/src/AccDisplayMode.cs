@@ -129,9 +129,9 @@ namespace Acc.App.UI.Services
             var resOpt = resolution ?? PrimaryMonitorResolution();
             var props = new List<(string Key, string Val)>
             {
-                ("FullscreenMode", "2"),
-                ("LastConfirmedFullscreenMode", "2"),
-                ("PreferredFullscreenMode", "2"),
+                ("FullscreenMode", "1"),
+                ("LastConfirmedFullscreenMode", "1"),
+                ("PreferredFullscreenMode", "1"),
             };
             // When no resolution is known, only the mode keys change and the game keeps its
             // previous size.

@@ -338,7 +338,7 @@ namespace Acc.Telemetry.Acquisition
 
         private static string DescribeCarIdentity(SMEvoGraphics g)
         {
-            var lines = new System.Collections.Generic.List<string>
+            var lines = new List<string>
             {
                 $"ActiveCars={g.ActiveCars}  TotalDrivers={g.TotalDrivers}  CurrentPos={g.CurrentPos}",
                 $"PlayerCarId=0x{g.PlayerCarIdA:X16}{g.PlayerCarIdB:X16}",

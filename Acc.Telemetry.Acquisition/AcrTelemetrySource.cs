@@ -103,7 +103,7 @@ namespace Acc.Telemetry.Acquisition
                 var graphics = _reader.ReadGraphics();
                 return AcrStateMapper.ToPlayerContext(graphics);
             }
-            catch (System.IO.FileNotFoundException ex)
+            catch (FileNotFoundException ex)
             {
                 LogGraphicsUnavailableOnce(ex, "player context");
                 return PlayerContext.Unknown;

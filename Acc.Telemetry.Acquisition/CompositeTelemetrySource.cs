@@ -19,18 +19,18 @@ namespace Acc.Telemetry.Acquisition
     /// method last resolved to); only <see cref="IsGameProcessAlive"/> polls all of them, since "is any game
     /// running right now" is the one question with no prior answer to route on.
     /// </summary>
-    public sealed class CompositeTelemetrySource : ITelemetrySource, System.IDisposable
+    public sealed class CompositeTelemetrySource : ITelemetrySource, IDisposable
     {
         private readonly IReadOnlyList<ITelemetrySource> _sources;
         private readonly ILogger<CompositeTelemetrySource> _logger;
-        private readonly System.Func<System.DateTime> _utcNow;
+        private readonly Func<DateTime> _utcNow;
         private ITelemetrySource _active;
         private bool _activeAlive;
         private bool _multipleAliveWarned;
 
         // Minimum time between reassessments: a switch is never late by more than ~200ms, while a caller that uses
         // several methods of the interface per sample does not trigger a reassessment for each of them.
-        private static readonly System.TimeSpan ResolveCacheWindow = System.TimeSpan.FromMilliseconds(200);
+        private static readonly TimeSpan ResolveCacheWindow = TimeSpan.FromMilliseconds(200);
 
         /// <summary>
         /// Array order matters: the first source (acc) is the initial active source and the
@@ -42,20 +42,20 @@ namespace Acc.Telemetry.Acquisition
             AmsTelemetrySource ams2,
             AcrTelemetrySource acr,
             ILogger<CompositeTelemetrySource> logger)
-            : this(new ITelemetrySource[] { acc, ace, ams2, acr }, logger, () => System.DateTime.UtcNow)
+            : this(new ITelemetrySource[] { acc, ace, ams2, acr }, logger, () => DateTime.UtcNow)
         {
         }
 
         /// <summary>
         /// MinValue makes the very first call reassess instead of answering from the cache.
         /// </summary>
-        private System.DateTime _lastResolveUtc = System.DateTime.MinValue;
+        private DateTime _lastResolveUtc = DateTime.MinValue;
 
         // Internal so tests can inject a fake clock and fake sources instead of real ones.
         internal CompositeTelemetrySource(
             IReadOnlyList<ITelemetrySource> sources,
             ILogger<CompositeTelemetrySource> logger,
-            System.Func<System.DateTime> utcNow)
+            Func<DateTime> utcNow)
         {
             _sources = sources;
             _logger = logger;
@@ -179,7 +179,7 @@ namespace Acc.Telemetry.Acquisition
             if (source == null)
             {
                 // Nothing running at all: a default sample with only the timestamp set rather than null.
-                return new TelemetrySample { TimestampMs = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+                return new TelemetrySample { TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
             }
 
             return source.ReadCurrentSample();
@@ -201,7 +201,7 @@ namespace Acc.Telemetry.Acquisition
         public void Dispose()
         {
             // Sources that do not implement IDisposable are skipped.
-            foreach (var disposable in _sources.OfType<System.IDisposable>())
+            foreach (var disposable in _sources.OfType<IDisposable>())
             {
                 disposable.Dispose();
             }

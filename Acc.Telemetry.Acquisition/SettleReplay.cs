@@ -68,9 +68,9 @@ public static class SettleReplay
                     IsOnline: false,
                     ReportedLapTimeMs: 0,
                     BufferSpanMs: 0,
-                    ProvisionalMs: (int)System.Math.Round(lap.LapTimeSeconds * 1000),
+                    ProvisionalMs: (int)Math.Round(lap.LapTimeSeconds * 1000),
                     SettledMs: null,
-                    FinalMs: (int)System.Math.Round(lap.LapTimeSeconds * 1000),
+                    FinalMs: (int)Math.Round(lap.LapTimeSeconds * 1000),
                     Source: "offline or pre-instrumentation lap - no LapTimeSource marker in export"));
                 continue;
             }
@@ -78,7 +78,7 @@ public static class SettleReplay
             var m2 = LapTimeSourcePattern.Match(lapTimeSource.Detail);
             if (!m2.Success)
             {
-                throw new System.FormatException($"Circuit LapTimeSource marker didn't match expected shape: '{lapTimeSource.Detail}'");
+                throw new FormatException($"Circuit LapTimeSource marker didn't match expected shape: '{lapTimeSource.Detail}'");
             }
 
             var isOnline = bool.Parse(m2.Groups["online"].Value);

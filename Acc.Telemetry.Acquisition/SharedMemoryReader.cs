@@ -91,7 +91,7 @@ public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
             var gfx = _reader.ReadGraphics();
             return AccStateMapper.ToPlayerContext(gfx);
         }
-        catch (System.IO.FileNotFoundException)
+        catch (FileNotFoundException)
         {
             // ACC not running or shared memory not available — return Idle silently.
             return PlayerContext.Unknown;

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 
 namespace Acc.Telemetry.Storage;
@@ -122,7 +123,7 @@ public static class SqliteSchema
         foreach (var pair in pairs)
         {
             var newSessionId = Guid.NewGuid().ToString();
-            var firstRecordedAt = DateTime.Parse(pair.FirstRecordedAt, null, System.Globalization.DateTimeStyles.RoundtripKind);
+            var firstRecordedAt = DateTime.Parse(pair.FirstRecordedAt, null, DateTimeStyles.RoundtripKind);
             var startedAt = firstRecordedAt - TimeSpan.FromMilliseconds(Math.Clamp(pair.FirstLapTimeMs, 0, TimeSpan.FromMinutes(30).TotalMilliseconds));
 
             using (var command = connection.CreateCommand())

@@ -1,4 +1,5 @@
 using System;
+using Acc.Core.Models;
 
 namespace Acc.Core.Events
 {
@@ -10,5 +11,5 @@ namespace Acc.Core.Events
     /// <summary>
     /// Handlers run synchronously on whatever thread calls Publish.
     /// </summary>
-    public sealed record LiveTelemetryUpdated(Models.TelemetrySample Sample);
+    public sealed record LiveTelemetryUpdated(TelemetrySample Sample);
 }

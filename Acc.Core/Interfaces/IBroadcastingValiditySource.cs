@@ -25,7 +25,7 @@ namespace Acc.Core.Interfaces
 
         string CarResolutionMethod { get; }
 
-        System.Collections.Generic.IReadOnlyList<Models.BroadcastingUpdateEvent> PeekRecentUpdates();
+        IReadOnlyList<BroadcastingUpdateEvent> PeekRecentUpdates();
 
         bool? TryGetLastLapInvalidForLapNumber(int lapNumber);
 

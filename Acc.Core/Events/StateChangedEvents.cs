@@ -1,13 +1,13 @@
-using System.Collections.Concurrent;
+using Acc.Core.Models;
 
 namespace Acc.Core.Events;
 
 public sealed record ProcessStateChanged(
-    Acc.Core.Models.ProcessState State,
-    Acc.Core.Models.GameKind Game
+    ProcessState State,
+    GameKind Game
 );
 
-public sealed record PlayerContextChanged(Acc.Core.Models.PlayerContext Context);
+public sealed record PlayerContextChanged(PlayerContext Context);
 
 /// <summary>
 /// A null lap number is a valid payload, distinct from lap 0.

@@ -171,11 +171,11 @@ public sealed class AcePlayerCarTracker
                 continue;
             if (lockedModelPoint is { } locked)
             {
-                var mdx = c.X - locked.Item1;
-                var mdz = c.Z - locked.Item2;
+                var mdx = c.X - locked.X;
+                var mdz = c.Z - locked.Z;
                 // A candidate more than 30m from the position recorded for
                 // this NPOS is out of contention.
-                if (mdx * mdx + mdz * mdz > 30f * 30f)
+                if (mdx * mdx + mdz * mdz > MaxNposPositionDeviationMeters * MaxNposPositionDeviationMeters)
                     continue;
             }
 
@@ -282,8 +282,8 @@ public sealed class AcePlayerCarTracker
                 continue;
             if (modelPoint is { } point)
             {
-                var mdx = track.LastPosition.X - point.Item1;
-                var mdz = track.LastPosition.Z - point.Item2;
+                var mdx = track.LastPosition.X - point.X;
+                var mdz = track.LastPosition.Z - point.Z;
                 if (mdx * mdx + mdz * mdz > MaxNposPositionDeviationMeters * MaxNposPositionDeviationMeters)
                     continue;
             }

@@ -25,17 +25,15 @@ public static class AceTelemetrySampleMapper
             WorldY = worldY,
             WorldZ = worldZ,
             
-            // Core Physics Vector
             SpeedKmh = physics.SpeedKmh,
             Gear = physics.Gear,
-            Rpm = (float)physics.Rpms,
+            Rpm = physics.Rpms,
             Throttle = physics.Gas,
             Brake = physics.Brake,
             SteerAngle = physics.SteerAngle,
             AccelerationLongitudinal = SafeGet(physics.AccG, 1),
             AccelerationLateral = SafeGet(physics.AccG, 0),
             
-            // Structural Event Attributes
             BrakePressureFrontLeft = graphics.TyreLf.BrakePressure,
             BrakePressureFrontRight = graphics.TyreRf.BrakePressure,
             BrakePressureRearLeft = graphics.TyreLr.BrakePressure,

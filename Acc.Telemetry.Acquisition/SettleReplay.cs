@@ -75,15 +75,15 @@ public static class SettleReplay
                 continue;
             }
 
-            var m2 = LapTimeSourcePattern.Match(lapTimeSource.Detail);
-            if (!m2.Success)
+            var sourceMatch = LapTimeSourcePattern.Match(lapTimeSource.Detail);
+            if (!sourceMatch.Success)
             {
                 throw new FormatException($"Circuit LapTimeSource marker didn't match expected shape: '{lapTimeSource.Detail}'");
             }
 
-            var isOnline = bool.Parse(m2.Groups["online"].Value);
-            var reported = int.Parse(m2.Groups["reported"].Value);
-            var bufferSpan = int.Parse(m2.Groups["buffer"].Value);
+            var isOnline = bool.Parse(sourceMatch.Groups["online"].Value);
+            var reported = int.Parse(sourceMatch.Groups["reported"].Value);
+            var bufferSpan = int.Parse(sourceMatch.Groups["buffer"].Value);
             // The previous lap's resolved final time, used to spot a reported value that is
             // just a stale carryover.
             var previousLapMs = results.Count > 0 ? results[^1].FinalMs : (int?)null;

@@ -165,7 +165,7 @@ public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
         }
     }
 
-    internal static float GetDiagCoordinate(SPageFileGraphics graphics, int component)
+    internal static float GetPlayerCoordinate(SPageFileGraphics graphics, int component)
     {
         var playerCarId = graphics.PlayerCarId;
         if (graphics.CarCoordinatesRaw is null || graphics.CarIdsBySlot is null) return 0f;
@@ -343,7 +343,7 @@ public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
                 $"PlayerCarId={gfx.PlayerCarId}",
                 $"ActiveCars={gfx.ActiveCars}",
                 $"ResolvedSlot={GetDiagSlot(gfx)}",
-                $"WorldX/Y/Z={GetDiagCoordinate(gfx, 0):F1}/{GetDiagCoordinate(gfx, 1):F1}/{GetDiagCoordinate(gfx, 2):F1}",
+                $"WorldX/Y/Z={GetPlayerCoordinate(gfx, 0):F1}/{GetPlayerCoordinate(gfx, 1):F1}/{GetPlayerCoordinate(gfx, 2):F1}",
                 $"Heading(raw physics)={phy.Heading:F3}",
             };
             return string.Join(" | ", lines);

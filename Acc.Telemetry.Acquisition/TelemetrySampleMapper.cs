@@ -16,9 +16,9 @@ public static class TelemetrySampleMapper
             TimestampMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             NormalizedCarPosition = graphics.NormalizedCarPosition,
             // The player's world position is the coordinate slot that holds PlayerCarId.
-            WorldX = SharedMemoryReader.GetDiagCoordinate(graphics, 0),
-            WorldY = SharedMemoryReader.GetDiagCoordinate(graphics, 1),
-            WorldZ = SharedMemoryReader.GetDiagCoordinate(graphics, 2),
+            WorldX = SharedMemoryReader.GetPlayerCoordinate(graphics, 0),
+            WorldY = SharedMemoryReader.GetPlayerCoordinate(graphics, 1),
+            WorldZ = SharedMemoryReader.GetPlayerCoordinate(graphics, 2),
             SpeedKmh = physics.SpeedKmh,
             Gear = physics.Gear,
             Rpm = physics.Rpm,

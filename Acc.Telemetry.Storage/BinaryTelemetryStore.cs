@@ -177,7 +177,7 @@ public sealed class BinaryTelemetryStore
 
     private static TelemetrySample ReadRecordV2(BinaryReader r)
     {
-        var s = new TelemetrySample
+        return new TelemetrySample
         {
             TimestampMs = r.ReadInt64(),
             NormalizedCarPosition = r.ReadSingle(),
@@ -213,12 +213,11 @@ public sealed class BinaryTelemetryStore
             DamageRight = r.ReadSingle(),
             DamageChassis = r.ReadSingle(),
         };
-        return s;
     }
 
     private static TelemetrySample ReadRecordV3(BinaryReader r)
     {
-        var s = new TelemetrySample
+        return new TelemetrySample
         {
             TimestampMs = r.ReadInt64(),
             NormalizedCarPosition = r.ReadSingle(),
@@ -258,14 +257,13 @@ public sealed class BinaryTelemetryStore
             WindSpeed = r.ReadSingle(),
             WindDirection = r.ReadSingle(),
         };
-        return s;
     }
 
     // Format v4: read by ReadAsync's per-version dispatch above; fields added after the v3
     // block so a v3 file (which stops at WindDirection) still reads cleanly.
     private static TelemetrySample ReadRecordV4(BinaryReader r)
     {
-        var s = new TelemetrySample
+        return new TelemetrySample
         {
             TimestampMs = r.ReadInt64(),
             NormalizedCarPosition = r.ReadSingle(),
@@ -313,13 +311,12 @@ public sealed class BinaryTelemetryStore
             RawCurrentTimeMs = r.ReadInt32(),
             RawLastTimeMs = r.ReadInt32(),
         };
-        return s;
     }
 
     // Format v5: the full v4 record followed by the tyre/brake temp and heading block.
     private static TelemetrySample ReadRecordV5(BinaryReader r)
     {
-        var s = new TelemetrySample
+        return new TelemetrySample
         {
             TimestampMs = r.ReadInt64(),
             NormalizedCarPosition = r.ReadSingle(),
@@ -376,6 +373,5 @@ public sealed class BinaryTelemetryStore
             BrakeTempRR = r.ReadSingle(),
             Heading = r.ReadSingle(),
         };
-        return s;
     }
 }

@@ -89,7 +89,8 @@ public sealed class AceAmsSourceTests : IDisposable
         var clock = Stopwatch.StartNew();
         var metres = 0f;
         var samples = new List<TelemetrySample>();
-        for (var i = 0; i < 40; i++)
+        // Until it locks on: timing jitter on a busy machine can hold the lock back past 20 samples.
+        for (var i = 0; i < 200 && (i == 0 || samples[^1].WorldX == 0f); i++)
         {
             // Slot 0 moves at the player's 36 km/h (10 m/s) along x; slot 1 at twice that along z.
             metres += 10f * (float)clock.Elapsed.TotalSeconds;

@@ -93,7 +93,7 @@ public sealed class SharedMemoryReader : ITelemetrySource, IDisposable
         }
         catch (FileNotFoundException)
         {
-            // ACC not running or shared memory not available — return Idle silently.
+            // ACC not running or shared memory not available — return Unknown silently.
             return PlayerContext.Unknown;
         }
         catch (Exception ex)
